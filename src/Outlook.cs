@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -11,6 +12,12 @@ namespace IxreTro
         static object Connect()
         {
             object app;
+            // IXRETRO_OUTLOOK names an assembly whose Outlook.Application stands in for the COM server.
+            string standIn = Environment.GetEnvironmentVariable("IXRETRO_OUTLOOK");
+            if (!string.IsNullOrEmpty(standIn)) {
+                try { return Activator.CreateInstance(Assembly.LoadFrom(standIn).GetType("Outlook.Application", true)); }
+                catch (TargetInvocationException e) { throw e.InnerException; }
+            }
             // Reuse a running Outlook first, and start one only when none is registered as active.
             try { app = Marshal.GetActiveObject("Outlook.Application"); }
             catch (COMException) {
