@@ -125,7 +125,6 @@ namespace Outlook {
         public string EntryID { get { return Application.Text(Data, "EntryID"); } }
         public string Name { get { return Application.Text(Data, "Name"); } }
         public string StoreID { get { return store.StoreID; } }
-        internal Store Store { get { return store; } }
 
         public Items Items {
             get { return new Items(Application.List(Data, "Items").Select(i => Item.Wrap(app, (Dictionary<string, object>)i, this))); }

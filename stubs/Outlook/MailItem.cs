@@ -59,10 +59,7 @@ namespace Outlook {
         public Account SendUsingAccount { get; set; }
         public Folder SaveSentMessageFolder { get; set; }
 
-        public int BodyFormat {
-            get { return Data.ContainsKey("BodyFormat") ? Convert.ToInt32(Data["BodyFormat"]) : 1; }
-            set { Data["BodyFormat"] = value; }
-        }
+        public int BodyFormat { get; set; }
 
         public string Subject { get { return Application.Text(Data, "Subject"); } set { Data["Subject"] = value; } }
         public string Body { get { return Application.Text(Data, "Body"); } }
