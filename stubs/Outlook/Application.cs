@@ -12,12 +12,13 @@ using System.Web.Script.Serialization;
 
 namespace Outlook {
     public class Application {
+        static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         readonly string path = Environment.GetEnvironmentVariable("OUTLOOK_MAILBOX");
         internal readonly Dictionary<string, object> Data;
 
         public Application() {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) throw new COMException("Outlook stand-in: OUTLOOK_MAILBOX names no mailbox file.");
-            Data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
+            Data = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
             Session = new NameSpace(this);
         }
 
@@ -28,7 +29,7 @@ namespace Outlook {
             return new MailItem(this, new Dictionary<string, object> { { "Class", 43 }, { "Sent", false } }, null);
         }
 
-        internal void Write() { File.WriteAllText(path, new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(Data)); }
+        internal void Write() { File.WriteAllText(path, Json.Serialize(Data)); }
 
         internal static List<object> List(Dictionary<string, object> data, string key) {
             object value;
