@@ -20,19 +20,13 @@ namespace Outlook {
 
         public int Class { get { return Convert.ToInt32(Data["Class"]); } }
         public string EntryID { get { return Application.Text(Data, "EntryID"); } }
-        public Folder Parent { get; private set; }
+        public Folder Parent { get; protected set; }
         public DateTime LastModificationTime { get { return Date("LastModificationTime"); } }
 
         /// <summary>Dates are kept as ISO 8601 strings and read as local time; Outlook gives 4501-01-01 for none.</summary>
         internal DateTime Date(string key) {
             string text = Application.Text(Data, key);
             return text.Length == 0 ? new DateTime(4501, 1, 1) : DateTimeOffset.Parse(text, CultureInfo.InvariantCulture).LocalDateTime;
-        }
-
-        internal void SaveIn(Folder folder) {
-            if (Parent == null) { Parent = folder; Application.List(folder.Data, "Items").Add(Data); }
-            Data["LastModificationTime"] = DateTime.Now.ToString("o");
-            App.Write();
         }
     }
 
@@ -107,7 +101,12 @@ namespace Outlook {
         public void Save() {
             if (EntryID.Length == 0) Data["EntryID"] = Application.NewId("00000000");
             if (ConversationID.Length == 0) Data["ConversationID"] = Application.NewId("");
-            SaveIn(Parent ?? (SendUsingAccount ?? App.Session.Accounts.Item(1)).DeliveryStore.GetDefaultFolder(16));
+            if (Parent == null) {
+                Parent = (SendUsingAccount ?? App.Session.Accounts.Item(1)).DeliveryStore.GetDefaultFolder(16);
+                Application.List(Parent.Data, "Items").Add(Data);
+            }
+            Data["LastModificationTime"] = DateTime.Now.ToString("o");
+            App.Write();
         }
 
         /// <summary>An unsaved reply to the sender and the other recipients, less the addresses of the accounts on this store.</summary>
