@@ -38,7 +38,8 @@ namespace IxreTro.Tests {
             var (answer, code) = Run.Request(Run.Line("draft", new { accountId = account, to = "carlos@example.net", cc = "maria@example.net", subject = "Nota 4521", html = "<p>Segue <b>a nota</b>.</p>", includeOutlookSignature }), box.Path);
 
             Assert.Equal(0, code);
-            var draft = box.Read()["Stores"][0]["DefaultFolders"]["16"]["Items"].AsArray().Single();
+            box.Read();
+            var draft = box.Folder(16)["Items"].AsArray().Single();
             Assert.Equal(answer.GetProperty("entryId").GetString(), (string)draft["EntryID"]);
             Assert.Equal(Mailbox.StoreId, answer.GetProperty("storeId").GetString());
             Assert.True(answer.GetProperty("sentItemLocated").GetBoolean());
@@ -61,7 +62,8 @@ namespace IxreTro.Tests {
             Assert.Equal(0, code);
             Assert.True(answer.GetProperty("reply").GetBoolean());
             Assert.Equal("C00000000A1", answer.GetProperty("outlookConversationId").GetString());
-            var draft = box.Read()["Stores"][0]["DefaultFolders"]["16"]["Items"].AsArray().Single(i => (string)i["EntryID"] == answer.GetProperty("entryId").GetString());
+            box.Read();
+            var draft = box.Folder(16)["Items"].AsArray().Single(i => (string)i["EntryID"] == answer.GetProperty("entryId").GetString());
             Assert.Equal("RE: Nota 4521", (string)draft["Subject"]);
             Assert.NotNull(draft["UserProperties"]["JaldaTorTrackingId"]);
             var (refused, refusedCode) = reply("00000000D1");
@@ -112,7 +114,8 @@ namespace IxreTro.Tests {
 
             // Once the draft is sent, Outlook's sent copy carries the draft's tracking id.
             string draftId = Run.Request(Run.Line("draft", new { accountId = account, to = "carlos@example.net", subject = "Pedido", html = "<p>Pedido</p>" }), box.Path).Answer.GetProperty("entryId").GetString();
-            var sent = box.Read()["Stores"][0]["DefaultFolders"]["16"]["Items"][0].DeepClone().AsObject();
+            box.Read();
+            var sent = box.Folder(16)["Items"][0].DeepClone().AsObject();
             sent["EntryID"] = "00000000B1";
             sent["Sent"] = true;
             sent["SentOn"] = DateTime.UtcNow.ToString("o");

@@ -71,8 +71,8 @@ namespace IxreTro.Tests {
             return Path;
         }
 
-        public JsonObject Read() {
-            return Root = JsonNode.Parse(File.ReadAllText(Path)).AsObject();
+        public void Read() {
+            Root = JsonNode.Parse(File.ReadAllText(Path)).AsObject();
         }
 
         static string accountId;
