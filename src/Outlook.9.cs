@@ -20,8 +20,8 @@ namespace IxreTro
 				// Released in reverse order of acquisition in the finally block.
 				parent = item.Parent;
 
-				// Same folder as Sent Items, or same store as Sent Items
-				return string.Equals(Convert.ToString(root.EntryID), Convert.ToString(parent.EntryID), StringComparison.OrdinalIgnoreCase) ||
+				// Same folder as Sent Items, in the same store as Sent Items
+				return string.Equals(Convert.ToString(root.EntryID), Convert.ToString(parent.EntryID), StringComparison.OrdinalIgnoreCase) &&
 					string.Equals(Convert.ToString(root.StoreID), Convert.ToString(parent.StoreID), StringComparison.OrdinalIgnoreCase);
 			}
 			catch { return false; }

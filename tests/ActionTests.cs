@@ -100,6 +100,7 @@ namespace IxreTro.Tests {
         public void MessageGivesItsFieldsAndTheTrackedSentCopyForItsDraft() {
             var box = new Mailbox();
             box.Mail(6, "00000000A1", "carlos@example.net", "ana@example.com", "Nota 4521", "Segue a nota.");
+            box.Mail(6, "00000000A2", "", "ana@example.com", "Sem remetente");
             string account = box.AccountId();
             Func<string, (JsonElement, int)> message = entryId => Run.Request(Run.Line("message", new { accountId = account, entryId, storeId = Mailbox.StoreId }), box.Path);
 
@@ -111,6 +112,8 @@ namespace IxreTro.Tests {
             Assert.Equal("ana@example.com", answer.GetProperty("recipient").GetString());
             Assert.Equal("Segue a nota.", answer.GetProperty("body").GetString());
             Assert.True(answer.GetProperty("incoming").GetBoolean());
+            // A blank sender counts as own only in Sent Items, not elsewhere in the same store.
+            Assert.True(message("00000000A2").Item1.GetProperty("incoming").GetBoolean());
 
             // Once the draft is sent, Outlook's sent copy carries the draft's tracking id.
             string draftId = Run.Request(Run.Line("draft", new { accountId = account, to = "carlos@example.net", subject = "Pedido", html = "<p>Pedido</p>" }), box.Path).Answer.GetProperty("entryId").GetString();
