@@ -81,7 +81,7 @@ namespace IxreTro
                 }
                 bool finished = Finished(cursor);
                 // An empty cursor means every folder is done.
-                return new {ok=true, results=results, inspected=folderByteWork, folders=folders.Count, partial=partial || !finished, truncated=partial, cursor=finished ? "" : WriteCursor(cursor), maxResults=180, attachment_matching=addressOnly, search_index=indexEnabled ? (cursor.indexFailed ? "incomplete" : "enabled") : "unavailable", scope="Caixa de Entrada, Itens Enviados e suas subpastas da conta selecionada"};
+                return new {ok=true, results=results, inspected=folderByteWork, folders=folders.Count, partial=partial || !finished, truncated=partial, cursor=finished ? "" : WriteCursor(cursor), maxResults=180, attachment_matching=!addressOnly, search_index=indexEnabled ? (cursor.indexFailed ? "incomplete" : "enabled") : "unavailable", scope="Caixa de Entrada, Itens Enviados e suas subpastas da conta selecionada"};
             } finally { while (queue.Count > 0) Release(queue.Dequeue()); foreach (dynamic folder in folders) Release(folder); Release(delivery); Release(account); Release(session); Release(ns); }
         }
 

@@ -93,6 +93,7 @@ namespace IxreTro.Tests {
             Assert.Equal("attachment", found["00000000A3"]);
             Assert.Equal("conversation", found["00000000A4"]);
             Assert.Equal(4, found.Count);
+            Assert.True(answer.GetProperty("attachment_matching").GetBoolean());
             Assert.Equal("", answer.GetProperty("cursor").GetString());
         }
 
