@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
@@ -74,7 +75,7 @@ namespace IxreTro
                             // to 100000 characters. Attachments are opened only when that fails.
                             // EntryIDs already in results are not added twice.
                             string kind = conversationMatch ? "conversation" : addressOnly ? "address" : "text", matchingInvoice = "", matchingAttachment = ""; if (!conversationMatch && !addressOnly) { string subject = Convert.ToString(item.Subject); string body = Clip(Convert.ToString(item.Body), 100000); if (!Invoice(subject, body, invoices)) { string[] discovered = MatchingAttachment(item, invoices); if (discovered == null) continue; kind = "attachment"; matchingInvoice = discovered[0]; matchingAttachment = discovered[1]; } } string id = Convert.ToString(item.EntryID); if (resultIds.Add(id)) results.Add(Summary(item, folderName, entryStore, smtp, kind, matchingInvoice, matchingAttachment));
-                        } finally { Release(item); cursor.positions[index] = oneBasedPosition + 1; }
+                        } catch (COMException) { } finally { Release(item); cursor.positions[index] = oneBasedPosition + 1; }
                         } if (cursor.positions[index] > count) cursor.done[index] = true;
                         }
                     finally { Release(restricted); Release(items); }

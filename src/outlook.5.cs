@@ -72,6 +72,8 @@ namespace IxreTro
                             attachment == null ? "" : attachment[0],
                             attachment == null ? "" : attachment[1]));
                     }
+                    // A row whose item cannot be opened is skipped; the rest of the folder is still searched.
+                    catch (COMException) when (row != null) { cursor.indexFailed = true; }
                     finally { Release((object)item); Release((object)row); }
                 }
                 if ((bool)table.EndOfTable) cursor.indexDone[index] = true;
