@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using System.Linq;
-using System.Runtime.Remoting.Messaging;
 using System.Runtime.InteropServices;
-using System.Web.Script.Serialization;
 namespace IxreTro
 {
     internal static partial class Outlook

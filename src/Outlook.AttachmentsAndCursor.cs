@@ -1,4 +1,3 @@
-using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -6,8 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-
-#pragma warning disable 67
 
 namespace IxreTro {
   internal static partial class Outlook {

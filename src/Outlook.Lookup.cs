@@ -1,7 +1,5 @@
 using System;
-using System.Web.Script.Serialization;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Mail;
 using System.Text.RegularExpressions;
 

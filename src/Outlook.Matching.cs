@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Pipes;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace IxreTro {
     internal static partial class Outlook {

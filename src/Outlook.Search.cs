@@ -1,15 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Security.Principal;
-using System.Security.AccessControl;
-using System.Timers;
 
 namespace IxreTro
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
 
 namespace IxreTro {
   internal static partial class Outlook {

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Windows.Threading;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace IxreTro {
     internal static partial class Outlook {
