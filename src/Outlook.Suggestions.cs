@@ -11,7 +11,7 @@ namespace IxreTro {
     private static SuggestionResult Suggestions(dynamic session, dynamic accounts) {
       SuggestionResult result = new SuggestionResult();
       Dictionary<string, RecipientSuggestion> matches = new Dictionary<string, RecipientSuggestion>(StringComparer.OrdinalIgnoreCase);
-      HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+      HashSet<string> own = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       HashSet<string> stores = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       Stopwatch clock = Stopwatch.StartNew();
 
@@ -21,7 +21,7 @@ namespace IxreTro {
         dynamic account = null;
         try {
           account = accounts.Item(accountIndex);
-          seen.Add(Convert.ToString(account.SmtpAddress));
+          own.Add(Convert.ToString(account.SmtpAddress));
         } catch { }
         // Release runs even when reading the account threw, so the COM object is never left held.
         Release(account);
@@ -65,14 +65,14 @@ namespace IxreTro {
                     foreach (int selector in new[] { 1, 2, 3 }) {
                       try {
                         string email = selector == 1 ? Convert.ToString(item.Email1Address) : selector == 2 ? Convert.ToString(item.Email2Address) : Convert.ToString(item.Email3Address);
-                        AddSuggestion(matches, seen, email, fullName, "Contato do Outlook");
+                        AddSuggestion(matches, own, email, fullName, "Contato do Outlook");
                       } catch { }
                     }
                   } else if (Convert.ToInt32(item.Class) == 43) {
                     if (folderType == 6) {
                       string senderName = "";
                       try { senderName = Convert.ToString(item.SenderName); } catch { }
-                      AddSuggestion(matches, seen, Sender(item), senderName, "Mensagem recebida");
+                      AddSuggestion(matches, own, Sender(item), senderName, "Mensagem recebida");
                     } else {
                       dynamic recipients = null;
                       try {
@@ -86,7 +86,7 @@ namespace IxreTro {
                             recipient = recipients.Item(recipientIndex);
                             // Recipients of type 3 are never suggested.
                             if (Convert.ToInt32(recipient.Type) == 3) continue;
-                            AddSuggestion(matches, seen, RecipientAddress(recipient), Convert.ToString(recipient.Name), "Mensagem enviada");
+                            AddSuggestion(matches, own, RecipientAddress(recipient), Convert.ToString(recipient.Name), "Mensagem enviada");
                           } catch { } finally { Release(recipient); }
                         }
                       } finally { Release(recipients); }

@@ -34,12 +34,12 @@ namespace IxreTro {
           dynamic current = restricted != null && attempt != 1 ? restricted : items;
           current.Sort("[SentOn]", true);
           int scan = Math.Min((int)current.Count, restricted != null && attempt == 0 ? 50 : 1500);
-          for (int item = 1; item <= scan && timer.ElapsedMilliseconds < 6000; item++) {
+          for (int index = 1; index <= scan && timer.ElapsedMilliseconds < 6000; index++) {
             dynamic message = null;
             dynamic properties = null;
             dynamic tracking = null;
             try {
-              message = current.Item(item);
+              message = current.Item(index);
               // Skips items other than sent mail items, such as reports or drafts.
               if (message.Class != 43 || message.Sent != true) continue;
               properties = message.UserProperties;
