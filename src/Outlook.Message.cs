@@ -11,56 +11,55 @@ namespace IxreTro
         /// </summary>
         public static object Message(Dictionary<string, object> p, bool open)
         {
-            object app = null, ns = null, store = null, item = null;
+            dynamic app = null, session = null, account = null, item = null;
             try
             {
                 app = Connect();
-                ns = ((dynamic)app).Session;
-                store = Account((dynamic)ns, Text(p, "accountId"));
-                item = Lookup((dynamic)ns, (dynamic)store, p);
-                dynamic exact = item;
+                session = app.Session;
+                account = Account(session, Text(p, "accountId"));
+                item = Lookup(session, account, p);
                 // An unsent item is swapped for its tracked sent copy when one exists, so the
                 // result reflects the message as delivered.
-                if (!(bool)exact.Sent)
+                if (!(bool)item.Sent)
                 {
-                    object tracked = FindTrackedSent((dynamic)store, TrackingKey(Text(p, "accountId"), Text(p, "entryId"), Text(p, "storeId")));
+                    object tracked = FindTrackedSent(account, TrackingKey(Text(p, "accountId"), Text(p, "entryId"), Text(p, "storeId")));
                     // The replaced item is released here because the finally block only releases
                     // whatever item holds at the end.
-                    if (tracked != null) { Release(item); item = tracked; exact = item; }
+                    if (tracked != null) { Release(item); item = tracked; }
                 }
                 if (open)
                 {
-                    exact.Display(false);
+                    item.Display(false);
                     return new { opened = true };
                 }
 
-                string body = Convert.ToString(exact.Body);
-                string sender = Sender(exact);
-                string storeAddress = Convert.ToString(((dynamic)store).SmtpAddress);
+                string body = Convert.ToString(item.Body);
+                string sender = Sender(item);
+                string accountAddress = Convert.ToString(account.SmtpAddress);
                 // A blank sender counts as own only for a sent item found in the store's sent
                 // folder.
-                bool own = string.Equals(sender, storeAddress, StringComparison.OrdinalIgnoreCase)
-                    || (string.IsNullOrWhiteSpace(sender) && (bool)exact.Sent && IsInSentFolder((dynamic)store, exact));
-                if (own && string.IsNullOrWhiteSpace(sender)) sender = storeAddress;
-                var subject = Clip(Convert.ToString(exact.Subject), 1000);
-                var recipientDetail = RecipientEmails(exact);
+                bool own = string.Equals(sender, accountAddress, StringComparison.OrdinalIgnoreCase)
+                    || (string.IsNullOrWhiteSpace(sender) && (bool)item.Sent && IsInSentFolder(account, item));
+                if (own && string.IsNullOrWhiteSpace(sender)) sender = accountAddress;
+                var subject = Clip(Convert.ToString(item.Subject), 1000);
+                var recipientDetail = RecipientEmails(item);
                 string preview = Clip(body, 60000);
                 // Flags the cut: a 60,001-character body gives a 60,000-character preview and
                 // bodyTruncated true.
                 bool truncated = body.Length > 60000;
-                bool sent = (bool)exact.Sent;
+                bool sent = (bool)item.Sent;
                 bool incoming = !own;
-                string sentAt = ((DateTime)exact.SentOn).ToString("o");
-                var entryId = Convert.ToString(exact.EntryID);
+                string sentAt = ((DateTime)item.SentOn).ToString("o");
+                var entryId = Convert.ToString(item.EntryID);
                 string storeId = Text(p, "storeId");
-                var conversationId = Convert.ToString(exact.ConversationID);
+                var conversationId = Convert.ToString(item.ConversationID);
                 return new { supported = true, subject, sender, recipient = recipientDetail, body = preview, bodyTruncated = truncated, sent, incoming, sentAt, entryId, storeId, conversationId };
             }
             finally
             {
                 Release(item);
-                Release(store);
-                Release(ns);
+                Release(account);
+                Release(session);
                 Release(app);
             }
         }
