@@ -71,7 +71,7 @@ namespace IxreTro
                     }
                     // A row whose item cannot be opened is skipped; the rest of the folder is still searched.
                     catch (COMException) when (row != null) { cursor.indexFailed = true; }
-                    finally { Release((object)item); Release((object)row); }
+                    finally { Release(item); Release(row); }
                 }
                 if ((bool)table.EndOfTable) cursor.indexDone[index] = true;
             }
@@ -81,7 +81,7 @@ namespace IxreTro
                 cursor.indexDone[index] = true;
             }
             finally {
-                Release((object)table);
+                Release(table);
             }
         }
     }

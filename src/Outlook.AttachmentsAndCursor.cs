@@ -29,18 +29,17 @@ namespace IxreTro {
       return "";
     }
 
-    private static string[] MatchingAttachment(object item, List<string> invoices) {
-      dynamic mail = item;
-      object attachments = null;
+    private static string[] MatchingAttachment(dynamic item, List<string> invoices) {
+      dynamic attachments = null;
       try {
-        attachments = mail.Attachments;
+        attachments = item.Attachments;
         // Only the first 100 attachments are examined; the collection is 1-based.
-        int count = Math.Min((int)((dynamic)attachments).Count, 100);
+        int count = Math.Min((int)attachments.Count, 100);
         for (int index = 1; index <= count; index++) {
-          object attachment = null;
+          dynamic attachment = null;
           try {
-            attachment = ((dynamic)attachments).Item(index);
-            string fileName = Convert.ToString(((dynamic)attachment).FileName);
+            attachment = attachments.Item(index);
+            string fileName = Convert.ToString(attachment.FileName);
             string invoice = AttachmentInvoice(fileName, invoices);
             // The file name is clipped to 500 characters.
             if (invoice.Length > 0) return new string[] { invoice, Clip(fileName, 500) };

@@ -29,24 +29,22 @@ namespace IxreTro
         }
         static void Release(object value) { if (value != null && Marshal.IsComObject(value)) Marshal.ReleaseComObject(value); }
         static string Text(Dictionary<string,object> p, string key) { object v; return p.TryGetValue(key, out v) && v != null ? Convert.ToString(v) : ""; }
-        static string Key(object a)
+        static string Key(dynamic account)
         {
-            dynamic account = a;
             // A change to the name, address or account type produces a different fingerprint, so
             // the saved choice stops matching.
             string source = Convert.ToString(account.DisplayName) + "|" + Convert.ToString(account.SmtpAddress) + "|" + Convert.ToString(account.AccountType);
-            SHA256 h = SHA256.Create();
-            try { return BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(source))).Replace("-", "").ToLowerInvariant(); }
-            finally { if (h != null) ((IDisposable)h).Dispose(); }
+            using (SHA256 h = SHA256.Create())
+                return BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(source))).Replace("-", "").ToLowerInvariant();
         }
-        static object Account(object session, string id)
+        static object Account(dynamic session, string id)
         {
             // Only a 64-character lowercase hex id can match, since Key always yields lowercase
             // SHA-256 hex; any other value fails here before Outlook is queried.
             if (!Regex.IsMatch(id, "\\A[a-f0-9]{64}\\z")) throw new Exception("Escolha a conta do Outlook nas configurações.");
             dynamic accounts = null;
             try {
-                accounts = ((dynamic)session).Accounts;
+                accounts = session.Accounts;
                 // The Outlook collection is indexed from 1 to Count inclusive.
                 for (int i = 1; i <= accounts.Count; i++) {
                     object a = accounts.Item(i);
